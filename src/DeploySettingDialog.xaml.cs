@@ -53,7 +53,7 @@ namespace ForguncyFileTransferTool
             {
                 try
                 {
-                    ShowLog("开始登陆......");
+                    ViewModel.TransferNoticeInfo = "开始登陆......";
                     InitLoginToken();
                     if (string.IsNullOrEmpty(FgcFileHelper.LoginToken))
                     {
@@ -233,6 +233,10 @@ namespace ForguncyFileTransferTool
                 if (open.ShowDialog() == true)
                 {
                     InitLoginToken();
+                    if (string.IsNullOrEmpty(FgcFileHelper.LoginToken))
+                    {
+                        return;
+                    }
 
                     string filepath = open.FileName;//获取文件路径
                     string directoryPath = System.IO.Path.GetDirectoryName(filepath);//获得起始根路径
@@ -275,6 +279,10 @@ namespace ForguncyFileTransferTool
             try
             {
                 InitLoginToken();
+                if (string.IsNullOrEmpty(FgcFileHelper.LoginToken))
+                {
+                    return;
+                }
 
                 string serverUrl = FgcHttpHelper.GetServerUrl(ViewModel.ServerHostName);
 
