@@ -60,25 +60,25 @@ namespace ForguncyFileTransferTool
                         return;
                     }
 
-                    string targetPath = ViewModel.UpLoadFilePath;//传输文件路径
+                    string sourcePath = ViewModel.UpLoadFilePath;//传输文件路径
                     string desRoot = "/opt/ForguncyAttach/" + ViewModel.DesFolderPath.Trim().Replace("\\", "/").TrimStart('/').TrimEnd('/');//安装包目标地址 /opt/ForguncyAttach/路径1/路径2
 
-                    FgcFileModel testmodel = new FgcFileModel();
-                    testmodel.FileType = "File Folder";                                  //类型是文件或者文件夹
-                    testmodel.FullName = targetPath;                                     //文件资源路径
-                    testmodel.FileGuid = Guid.NewGuid().ToString("N");                   //自动生成Guid
-                    testmodel.DesPath = desRoot;       //要替换linux路径上的根目录
-                    testmodel.DesRoot = desRoot;
-                    testmodel.SourceRoot = targetPath.Trim().TrimEnd('\\').TrimEnd('/');                                   //文件资源根路径
-                    testmodel.Status = "Ready";                                 //状态参数 传输中；传输成功；失败
-                    testmodel.Direction = "Left Rignt";                         //传输方向 Left Rignt
+                    FgcFileModel folderModel = new FgcFileModel();
+                    folderModel.FileType = "File Folder";                                  //类型是文件或者文件夹
+                    folderModel.FullName = sourcePath;                                     //文件资源路径
+                    folderModel.FileGuid = Guid.NewGuid().ToString("N");                   //自动生成Guid
+                    folderModel.DesPath = desRoot;       //要替换linux路径上的根目录
+                    folderModel.DesRoot = desRoot;
+                    folderModel.SourceRoot = sourcePath.Trim().TrimEnd('\\').TrimEnd('/');                                   //文件资源根路径
+                    folderModel.Status = "Ready";                                 //状态参数 传输中；传输成功；失败
+                    folderModel.Direction = "Left Rignt";                         //传输方向 Left Rignt
 
                     //保存用户选择
                     FgcFileHelper.IsOverWriteFile = ViewModel.IsOverWriteFile;
                     //初始化日志文件
                     FgcFileHelper.LogFileName = string.Format("{0}\\log_{1:yyyy-MM-dd HHmmss}.log", Environment.CurrentDirectory, DateTime.Now);
                     //文件放入队列
-                    FgcFileHelper.TransferList.Enqueue(testmodel);
+                    FgcFileHelper.TransferList.Enqueue(folderModel);
 
                     ViewModel.TransferNoticeInfo = "开始上传......";
                 }
@@ -96,11 +96,11 @@ namespace ForguncyFileTransferTool
                 //如果存在错误日志文件
                 if (File.Exists(FgcFileHelper.LogFileName))
                 {
-                    string sss = "传输完成，存在错误，日志文件：" + FgcFileHelper.LogFileName;
+                    string noticeInfo = "传输完成，存在错误，日志文件：" + FgcFileHelper.LogFileName;
                     //确保只有第一次完成的时候才打开、如果传完还增加文件到队列，则建立新的日志文件
-                    if (ViewModel.TransferNoticeInfo != sss)
+                    if (ViewModel.TransferNoticeInfo != noticeInfo)
                     {
-                        ViewModel.TransferNoticeInfo = sss;
+                        ViewModel.TransferNoticeInfo = noticeInfo;
                         System.Diagnostics.Process.Start("explorer.exe", Environment.CurrentDirectory);
                     }
                 }
