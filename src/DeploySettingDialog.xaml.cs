@@ -4,7 +4,6 @@ using System.IO;
 using System.Windows;
 using Microsoft.Win32;
 using System.Windows.Controls;
-using System.Security.Cryptography;
 using System.Text;
 using System.Diagnostics;
 
@@ -101,7 +100,7 @@ namespace ForguncyFileTransferTool
                     if (ViewModel.TransferNoticeInfo != noticeInfo)
                     {
                         ViewModel.TransferNoticeInfo = noticeInfo;
-                        System.Diagnostics.Process.Start("explorer.exe", Environment.CurrentDirectory);
+                        Process.Start("explorer.exe", Environment.CurrentDirectory);
                     }
                 }
                 else //如果不存在日志文件
@@ -227,7 +226,7 @@ namespace ForguncyFileTransferTool
             }
             try
             {
-                Microsoft.Win32.OpenFileDialog open = new Microsoft.Win32.OpenFileDialog();
+                OpenFileDialog open = new OpenFileDialog();
                 open.Filter = "GlobalConfig|*.xml";
                 open.InitialDirectory = Environment.CurrentDirectory;
                 if (open.ShowDialog() == true)
@@ -239,7 +238,7 @@ namespace ForguncyFileTransferTool
                     }
 
                     string filepath = open.FileName;//获取文件路径
-                    string directoryPath = System.IO.Path.GetDirectoryName(filepath);//获得起始根路径
+                    string directoryPath = Path.GetDirectoryName(filepath);//获得起始根路径
                     string destPath = "/opt/ForguncySites/ForguncyServer";//最终目标地址
 
                     var model = new FgcFileModel
@@ -300,7 +299,7 @@ namespace ForguncyFileTransferTool
                 if (result == "200")
                 {
                     ShowMessageBox("下载成功！");
-                    System.Diagnostics.Process.Start("explorer.exe", Environment.CurrentDirectory);
+                    Process.Start("explorer.exe", Environment.CurrentDirectory);
                 }
             }
             catch (Exception exc)
